@@ -121,7 +121,7 @@ namespace GifImageFromAnimation
     class ClsExtractFrame
     {
 
-        private Bitmap[] Animate(string FileName, string OutputFolder,string OutputBaseName)
+        internal Bitmap[] Animate(string FileName, string OutputFolder,string OutputBaseName)
         {
             OctreeQuantizer quantizer = null;
             
