@@ -31,5 +31,25 @@ namespace GifImageFromAnimation
                 }
             Directory.Delete(folder, true);
         }
+
+        [Test]
+        public void ClsXmlKeepsTheWindowsSettings()
+        {
+            string config = TestContext.CurrentContext.TestDirectory + "/Config/App.config", shipped = File.ReadAllText(config);
+            try
+            {
+                ClsXml xml = new ClsXml();
+                CollectionAssert.AreEqual(new[] { "BaseName,frame", "OutputFolder,", "SourceFile," }, xml.LoadAppConfig());
+                xml.AddKey("Extra", "1");
+                xml.AddKey("BaseName", "shot");
+                CollectionAssert.AreEqual(new[] { "BaseName,shot", "OutputFolder,", "SourceFile,", "Extra,1" }, new ClsXml().LoadAppConfig());
+                xml.DeleteKey("Extra");
+                Assert.Throws<ArgumentNullException>(() => new ClsXml().UpdateKey("Extra", "1"));
+            }
+            finally
+            {
+                File.WriteAllText(config, shipped);
+            }
+        }
     }
 }
