@@ -32,9 +32,9 @@ namespace GifImageFromAnimation
 			if (xCnode != null)
 			{
 				string sData;
-				foreach (XmlNode xn in xCnode.ChildNodes)
+				foreach (XmlNode xn in xCnode.SelectNodes("add"))
 				{
-					// Every appSettings child must have key and value attributes; key="Delay"
+					// Every add entry must have key and value attributes; key="Delay"
 					// value="100" becomes "Delay,100".
 					sData = string.Format("{0},{1}", xn.Attributes["key"].Value.ToString(), xn.Attributes["value"].Value.ToString());
 					a_LstData.Add(sData);
@@ -57,9 +57,8 @@ namespace GifImageFromAnimation
 				}
 				else
 				{
-					// A new entry is a copy of the first appSettings child, so appSettings needs
-					// at least one entry or FirstChild is null.
-					XmlNode oNewKey = xCnode.FirstChild.Clone();
+					// A new entry is a copy of the first add entry, which must exist.
+					XmlNode oNewKey = xCnode["add"].Clone();
 					oNewKey.Attributes["key"].Value = strKey;
 					oNewKey.Attributes["value"].Value = strValue;
 					
@@ -79,7 +78,7 @@ namespace GifImageFromAnimation
 			if (!KeyExists(strKey))
 				throw new ArgumentNullException("Key", "<" + strKey + "> does not exist in the configuration. Update failed.");
 			
-			XmlNode xCnode = xmlDoc.SelectSingleNode("configuration/appSettings");
+			XmlNodeList xCnode = xmlDoc.SelectNodes("configuration/appSettings/add");
 			
 			foreach (XmlNode xn in xCnode)
 			{
@@ -94,12 +93,12 @@ namespace GifImageFromAnimation
 			if (!KeyExists(strKey))
 				throw new ArgumentNullException("Key", "<" + strKey + "> does not exist in the configuration. Update failed.");
 
-			XmlNode xCnode = xmlDoc.SelectSingleNode("configuration/appSettings");
+			XmlNodeList xCnode = xmlDoc.SelectNodes("configuration/appSettings/add");
 			
 			foreach (XmlNode xn in xCnode)
 			{
 				if (xn.Attributes["key"].Value == strKey)
-					xCnode.RemoveChild(xn);
+					xn.ParentNode.RemoveChild(xn);
 			}
 			
 			xmlDoc.Save(AppDomain.CurrentDomain.BaseDirectory + "Config\\App.config");
@@ -107,7 +106,7 @@ namespace GifImageFromAnimation
 		
 		public bool KeyExists(string strKey)
 		{
-			XmlNode xCnode = xmlDoc.SelectSingleNode("configuration/appSettings");
+			XmlNodeList xCnode = xmlDoc.SelectNodes("configuration/appSettings/add");
 			
 			foreach (XmlNode xn in xCnode)
 			{

@@ -38,6 +38,7 @@ namespace GifImageFromAnimation
             string config = TestContext.CurrentContext.TestDirectory + "/Config/App.config", shipped = File.ReadAllText(config);
             try
             {
+                File.WriteAllText(config, shipped.Replace("<add", "<!----><add"));
                 ClsXml xml = new ClsXml();
                 CollectionAssert.AreEqual(new[] { "BaseName,frame", "OutputFolder,", "SourceFile," }, xml.LoadAppConfig());
                 xml.AddKey("Extra", "1");
@@ -45,6 +46,8 @@ namespace GifImageFromAnimation
                 CollectionAssert.AreEqual(new[] { "BaseName,shot", "OutputFolder,", "SourceFile,", "Extra,1" }, new ClsXml().LoadAppConfig());
                 xml.DeleteKey("Extra");
                 Assert.Throws<ArgumentNullException>(() => new ClsXml().UpdateKey("Extra", "1"));
+                File.WriteAllText(config, "<configuration />");
+                Assert.IsFalse(new ClsXml().KeyExists("BaseName"));
             }
             finally
             {
