@@ -36,7 +36,7 @@ namespace GifImageFromAnimation
 				{
 					// Every add entry must have key and value attributes; key="Delay"
 					// value="100" becomes "Delay,100".
-					sData = string.Format("{0},{1}", xn.Attributes["key"].Value.ToString(), xn.Attributes["value"].Value.ToString());
+					sData = string.Format("{0},{1}", xn.Attributes["key"].Value, xn.Attributes["value"].Value);
 					a_LstData.Add(sData);
 				}
 				
