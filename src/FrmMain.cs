@@ -38,7 +38,7 @@ namespace GifImageFromAnimation
             try
             {
                 string folder = Controls["OutputFolder"].Text;
-                if (!folder.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                if (folder != "" && !folder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     folder += Path.DirectorySeparatorChar;
                 Bitmap[] frames = new ClsExtractFrame().Animate(Controls["SourceFile"].Text, folder, Controls["BaseName"].Text);
                 pnlFrames.Controls.Clear();
